@@ -19,7 +19,8 @@ namespace PelsaZa.SGE.Testes
     public class SGESvTestes : IDisposable
     {
         // Company "002" is inserted before "001", so only the query's order lists "001" first.
-        // ana may use SGE, OM and company 001; bia may use no system.
+        // ana may use SGE, OM and company 001; bia may use no system. parametroglobal gets one row
+        // holding the given version, none for "".
         private const string Dados = @"
             insert into Pessoa values (1, 'Pelsa Ltda'), (2, 'Outra SA');
             insert into Empresa values (1, '002', 2), (2, '001', 1);
@@ -27,7 +28,7 @@ namespace PelsaZa.SGE.Testes
             insert into Sistema values (1, 'SGE'), (2, 'OM');
             insert into AcessoSistema values (1, 1, 1), (2, 1, 2);
             insert into AcessoResponsavelEmpresa values (1, 1, 2);
-            insert into parametroglobal select @versaoBase where @versaoBase is not null;";
+            insert into parametroglobal select @versaoBase where @versaoBase is not '';";
 
         private readonly string pasta = Directory.CreateTempSubdirectory().FullName;
         private readonly TelosThreadContext thread = new TelosThreadContext();
@@ -102,7 +103,8 @@ namespace PelsaZa.SGE.Testes
         [Theory]
         [InlineData("4.1", "ana", "001", "SGE", null, null, "SGESv 6: A aplicação cliente não informou a sua versão.")]
         [InlineData("4.1", "ana", "001", "SGE", "3.0", null, "SGESv 4: A versão da aplicação difere", "Versão da aplicação: 3.0", "Versão do banco de dados: 4.1")]
-        [InlineData(null, "ana", "001", "SGE", "4.1", null, "SGESv 5: Não foi possível ler a versão do banco de dados.")]
+        [InlineData("", "ana", "001", "SGE", "4.1", null, "SGESv 5: Não foi possível ler a versão do banco de dados.")]
+        [InlineData(null, "ana", "001", "SGE", "4.1", null, "SGESv 5: Não foi possível ler a versão do banco de dados. ", "NULL")]
         [InlineData("4.1", "ana", "001", "OM", "3.0", "Pelsa Ltda", "Uso do sistema não autorizado")]
         [InlineData("4.1", "ana", "001", "XYZ", "4.1", null, "SGESv 3: Sistema não encontrado ou responsável sem acesso ao sistema. Sistema: XYZ")]
         [InlineData("4.1", "bia", "001", "SGE", "4.1", null, "SGESv 3: Sistema não encontrado ou responsável sem acesso ao sistema.")]
@@ -115,6 +117,7 @@ namespace PelsaZa.SGE.Testes
 
             Exception erro = this.Entrar(usuario, empresa, sistema, versao);
 
+            Assert.StartsWith(esperados[0], erro.Message);
             foreach (string esperado in esperados)
             {
                 Assert.Contains(esperado, erro.Message);
