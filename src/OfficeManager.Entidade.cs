@@ -20,20 +20,29 @@ namespace PelsaZa.OfficeManager.Entidade
         public long AutoId { get; set; }
 
         /// <summary>
-        /// Runs a query whose first column is AutoId. When a row is found, loads AutoId and returns
-        /// the reader on that row for the other columns; else returns null. A null key finds
-        /// nothing, as SQL's "= null" is never true.
+        /// Runs a query whose first column is AutoId. When a row is found, loads AutoId and, through
+        /// Carregar, the other columns, and returns true. A null key finds nothing, as SQL's
+        /// "= null" is never true.
         /// </summary>
-        protected IDataReader Localizar(string sql, params object[] valores)
+        protected bool Localizar(string sql, params object[] valores)
         {
-            IDataReader reader = this.Pb.ExecuteQuery(sql, valores);
-            if (!reader.Read())
+            using (IDataReader reader = this.Pb.ExecuteQuery(sql, valores))
             {
-                reader.Dispose();
-                return null;
+                if (!reader.Read())
+                {
+                    return false;
+                }
+                this.AutoId = reader.GetInt64(0);
+                this.Carregar(reader);
+                return true;
             }
-            this.AutoId = reader.GetInt64(0);
-            return reader;
+        }
+
+        /// <summary>
+        /// Loads the columns that follow AutoId in the row that Localizar found.
+        /// </summary>
+        protected virtual void Carregar(IDataRecord registro)
+        {
         }
     }
 
@@ -57,15 +66,13 @@ namespace PelsaZa.OfficeManager.Entidade
 
         public bool Exists()
         {
-            IDataReader reader = this.Localizar("select Empresa.AutoId, Pessoa.Nome from Empresa left join Pessoa on Empresa.Pessoa = Pessoa.AutoId where Empresa.Codigo = @p0", this.Codigo);
-            if (reader == null)
-            {
-                return false;
-            }
+            return this.Localizar("select Empresa.AutoId, Pessoa.Nome from Empresa left join Pessoa on Empresa.Pessoa = Pessoa.AutoId where Empresa.Codigo = @p0", this.Codigo);
+        }
+
+        protected override void Carregar(IDataRecord registro)
+        {
             this.Pessoa = new Pessoa(this.Pb);
-            this.Pessoa.Nome = reader[1] as string;
-            reader.Dispose();
-            return true;
+            this.Pessoa.Nome = registro[1] as string;
         }
     }
 
@@ -79,7 +86,7 @@ namespace PelsaZa.OfficeManager.Entidade
 
         public bool Exists()
         {
-            return this.Localizar("select AutoId from Responsavel where Codigo = @p0", this.Codigo) != null;
+            return this.Localizar("select AutoId from Responsavel where Codigo = @p0", this.Codigo);
         }
 
         public string GetTypeLabel()
@@ -98,7 +105,7 @@ namespace PelsaZa.OfficeManager.Entidade
 
         public bool Exists()
         {
-            return this.Localizar("select AutoId from Sistema where Codigo = @p0", this.Codigo) != null;
+            return this.Localizar("select AutoId from Sistema where Codigo = @p0", this.Codigo);
         }
 
         public string GetTypeLabel()
@@ -118,7 +125,7 @@ namespace PelsaZa.OfficeManager.Entidade
 
         public bool Exists()
         {
-            return this.Localizar("select AutoId from AcessoSistema where ResponsavelSistema = @p0 and SistemaResponsavel = @p1", this.ResponsavelSistema.AutoId, this.SistemaResponsavel.AutoId) != null;
+            return this.Localizar("select AutoId from AcessoSistema where ResponsavelSistema = @p0 and SistemaResponsavel = @p1", this.ResponsavelSistema.AutoId, this.SistemaResponsavel.AutoId);
         }
     }
 
@@ -133,7 +140,7 @@ namespace PelsaZa.OfficeManager.Entidade
 
         public bool Exists()
         {
-            return this.Localizar("select AutoId from AcessoResponsavelEmpresa where ResponsavelEmpresa = @p0 and EmpresaResponsavel = @p1", this.ResponsavelEmpresa.AutoId, this.EmpresaResponsavel.AutoId) != null;
+            return this.Localizar("select AutoId from AcessoResponsavelEmpresa where ResponsavelEmpresa = @p0 and EmpresaResponsavel = @p1", this.ResponsavelEmpresa.AutoId, this.EmpresaResponsavel.AutoId);
         }
     }
 }

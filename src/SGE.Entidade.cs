@@ -23,14 +23,12 @@ namespace PelsaZa.SGE.Entidade
 
         public bool Exists()
         {
-            IDataReader reader = this.Localizar("select AutoId, Valor from ParametroInterno where NomeParametro = @p0 and FiltroEmpresa = @p1", this.NomeParametro, this.FiltroEmpresa);
-            if (reader == null)
-            {
-                return false;
-            }
-            this.Valor = reader[1] as string;
-            reader.Dispose();
-            return true;
+            return this.Localizar("select AutoId, Valor from ParametroInterno where NomeParametro = @p0 and FiltroEmpresa = @p1", this.NomeParametro, this.FiltroEmpresa);
+        }
+
+        protected override void Carregar(IDataRecord registro)
+        {
+            this.Valor = registro[1] as string;
         }
     }
 }
