@@ -84,7 +84,7 @@ namespace PelsaZa.SGE.AplicacaoSv
             }
             catch (Exception ex)
             {
-                System.IO.File.WriteAllText(@"d:\temp\__out.txt", ex.ToString());
+                System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "__out.txt"), ex.ToString());
                 throw;
             }
 
@@ -302,7 +302,7 @@ namespace PelsaZa.SGE.AplicacaoSv
         {
             // Only the first row of parametroglobal is read; an empty table raises error 5 with no
             // detail.
-            IDataReader reader = pb.ExecuteQuery("select VersaoBase from parametroglobal");
+            using IDataReader reader = pb.ExecuteQuery("select VersaoBase from parametroglobal");
             if (!reader.Read())
             {
                 base.Thread.Exception.Raise("SGESv", 5);

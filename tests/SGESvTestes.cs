@@ -92,7 +92,20 @@ namespace PelsaZa.SGE.Testes
             Assert.Equal("4173693c-cad8-49d4-957b-75a86f7c06f9", lado.Version);
             this.sv.SessionActivate(new DataSet());
 
-            Exception erro = this.Entrar("ana", "001", "SGE", "4.1.7");
+            // Signs in from a working folder that no longer exists, so a file written beside it
+            // would fail in place of the refusal.
+            string atual = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(this.pasta, "removida")).FullName);
+            Directory.Delete(Directory.GetCurrentDirectory());
+            Exception erro;
+            try
+            {
+                erro = this.Entrar("ana", "001", "SGE", "4.1.7");
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(atual);
+            }
 
             Assert.StartsWith("Uso do sistema não autorizado para a empresa 001 - Pelsa Ltda", erro.Message);
             Assert.Equal(0, this.thread.Exception.Number);
