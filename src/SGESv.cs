@@ -294,8 +294,7 @@ namespace PelsaZa.SGE.AplicacaoSv
                 base.Thread.Exception.Raise("SGESv", 6);
                 throw (new Exception(base.Thread.Exception.FullDescription));
             }
-            string versao = (string)((Hashtable)base.Thread.Session.CustomValue)["Versao"];
-            return versao;
+            return (string)((Hashtable)base.Thread.Session.CustomValue)["Versao"];
         }
 
         private string ObterVersaoSchemaBancoDados(TelosPersistenceBroker pb)
@@ -308,8 +307,7 @@ namespace PelsaZa.SGE.AplicacaoSv
                 base.Thread.Exception.Raise("SGESv", 5);
                 throw (new Exception(base.Thread.Exception.FullDescription));
             }
-            string versao = reader.GetString(0);
-            return versao;
+            return reader.GetString(0);
         }
 
         private string ObterCodigoEmpresaCorrente()
