@@ -84,7 +84,7 @@ namespace PelsaZa.SGE.AplicacaoSv
             }
             catch (Exception ex)
             {
-                System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "__out.txt"), ex.ToString());
+                File.WriteAllText(Path.Combine(Path.GetTempPath(), "__out.txt"), ex.ToString());
                 throw;
             }
 
